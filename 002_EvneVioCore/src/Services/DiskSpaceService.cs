@@ -5,7 +5,6 @@
  * FormatBytes renders the byte counts for logs and for the failure message. Any failure to read
  * the drive counts as zero free bytes, so checks fail rather than throw.
  */
-using EvneVio.Core.Interfaces;
 using Microsoft.Extensions.Logging;
 
 namespace EvneVio.Core.Services;

@@ -9,7 +9,6 @@
  */
 using System.Diagnostics;
 using System.Net;
-using EvneVio.Core.Interfaces;
 using EvneVio.Core.Models;
 using Microsoft.Extensions.Logging;
 
@@ -364,6 +363,31 @@ public partial class DownloadService : IDownloadService
                 // file that stays locked is logged and left in place rather than raising an error.
                 _logger.LogWarning(ex, "Failed to delete partial file: {Path}", filePath);
                 return;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Move the finished partial file over the destination, retrying while it is locked
+    /// </summary>
+    private async Task RenameWithRetryAsync(string sourcePath, string destinationPath, CancellationToken ct)
+    {
+        // Up to three tries, 500 ms apart.
+        const int maxRetries = 3;
+        const int retryDelayMs = 500;
+
+        for (var attempt = 0; ; attempt++)
+        {
+            try
+            {
+                File.Move(sourcePath, destinationPath, overwrite: true);
+                return;
+            }
+            catch (IOException) when (attempt < maxRetries - 1)
+            {
+                _logger.LogWarning("Could not rename file, attempt {Attempt}/3, waiting...",
+                    attempt + 1);
+                await Task.Delay(retryDelayMs, ct);
             }
         }
     }

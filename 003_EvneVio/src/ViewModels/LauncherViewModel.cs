@@ -1284,11 +1284,11 @@ public partial class LauncherViewModel : ViewModelBase
         // Map backend messages to localized versions
         StatusMessage = progress.Stage switch
         {
-            UpdateStage.ConfiguringNetwork when progress.Message == "Configuring network..." => L("Status.ConfiguringHosts"),
-            UpdateStage.ConfiguringNetwork when progress.Message == "Network configured successfully" => L("Status.NetworkConfigured"),
-            UpdateStage.ConfiguringNetwork when progress.Message == "Network configuration blocked by security software" => L("Status.NetworkConfigBlockedBySecurity"),
-            UpdateStage.ConfiguringNetwork when progress.Message == "Network configuration skipped (admin required)" => L("Status.NetworkConfigSkipped"),
-            UpdateStage.ConfiguringNetwork when progress.Message == "Network configuration failed (non-critical)" => L("Status.NetworkConfigFailed"),
+            UpdateStage.ConfiguringHosts when progress.Message == "Configuring network..." => L("Status.ConfiguringHosts"),
+            UpdateStage.ConfiguringHosts when progress.Message == "Network configured successfully" => L("Status.NetworkConfigured"),
+            UpdateStage.ConfiguringHosts when progress.Message == "Network configuration blocked by security software" => L("Status.NetworkConfigBlockedBySecurity"),
+            UpdateStage.ConfiguringHosts when progress.Message == "Network configuration skipped (admin required)" => L("Status.NetworkConfigSkipped"),
+            UpdateStage.ConfiguringHosts when progress.Message == "Network configuration failed (non-critical)" => L("Status.NetworkConfigFailed"),
             _ => progress.Message
         };
 
@@ -1296,11 +1296,11 @@ public partial class LauncherViewModel : ViewModelBase
         State = progress.Stage switch
         {
             UpdateStage.Downloading => LauncherState.Downloading,
-            UpdateStage.Verifying or UpdateStage.VerifyingDownload => LauncherState.Verifying,
+            UpdateStage.VerifyingZip or UpdateStage.VerifyingFiles => LauncherState.Verifying,
             UpdateStage.Extracting => LauncherState.Extracting,
-            UpdateStage.Staging or UpdateStage.Applying or UpdateStage.ConfiguringNetwork => LauncherState.Applying,
+            UpdateStage.BackingUp or UpdateStage.Applying or UpdateStage.ConfiguringHosts => LauncherState.Applying,
             UpdateStage.Complete => LauncherState.Ready,
-            UpdateStage.Error => LauncherState.Error,
+            UpdateStage.Failed => LauncherState.Error,
             _ => State
         };
 
@@ -1486,7 +1486,7 @@ public partial class LauncherViewModel : ViewModelBase
             var result = await _uninstallService.UninstallAsync(
                 config.InstallPath,
                 fileManifestUrl,
-                createBackup: false,
+                deleteBackups: false,
                 progress,
                 _cts.Token);
 
