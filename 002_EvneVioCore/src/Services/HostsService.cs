@@ -954,7 +954,7 @@ public class HostsService : IHostsService
             
             var json = JsonSerializer.Serialize(new
             {
-                Domains = entries.Select(e => new { Domain = e.Domain, Target = e.Target })
+                entries = entries.Select(e => new { Domain = e.Domain, Target = e.Target })
             });
             await File.WriteAllTextAsync(tempFile, json);
 

@@ -562,6 +562,8 @@ public partial class LauncherViewModel : ViewModelBase
 
             // Check for auto-install requested via command line (after self-elevation)
             await CheckAndRunAutoInstallAsync();
+
+            StartPeriodicUpdateChecks();
         }
         catch (Exception ex)
         {
