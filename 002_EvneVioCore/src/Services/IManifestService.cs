@@ -12,16 +12,16 @@ public interface IManifestService
     /// </summary>
     /// <param name="manifestUrl">URL to the release manifest.</param>
     /// <param name="ct">Cancellation token.</param>
-    /// <returns>Parsed release manifest.</returns>
-    Task<ReleaseManifest> FetchManifestAsync(string manifestUrl, CancellationToken ct = default);
+    /// <returns>Parsed release manifest, or null if the fetch fails.</returns>
+    Task<ReleaseManifest?> FetchManifestAsync(string manifestUrl, CancellationToken ct = default);
 
     /// <summary>
     /// Fetch and parse the file manifest from the specified URL.
     /// </summary>
     /// <param name="fileManifestUrl">URL to the file manifest.</param>
     /// <param name="ct">Cancellation token.</param>
-    /// <returns>Parsed file manifest.</returns>
-    Task<FileManifest> FetchFileManifestAsync(string fileManifestUrl, CancellationToken ct = default);
+    /// <returns>Parsed file manifest, or null if the fetch fails.</returns>
+    Task<FileManifest?> FetchFileManifestAsync(string fileManifestUrl, CancellationToken ct = default);
 
     /// <summary>
     /// Get the cached release manifest if available.
