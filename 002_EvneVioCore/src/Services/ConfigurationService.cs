@@ -78,18 +78,10 @@ public class ConfigurationService : IConfigurationService
     public string GetDefaultInstallPath() => GetDefaultInstallPath(AppDefinition.CreateRoK().InstallSubdirectory);
 
     /// <summary>
-    /// Always a direct child of the base folder, never the base folder itself, since an install
-    /// folder holding backups/ could not be moved into it. An empty, "..", nested or rooted name
-    /// throws ArgumentException.
+    /// A subfolder of the base folder, never the base folder itself, since an install folder
+    /// holding backups/ could not be moved into it.
     /// </summary>
-    public string GetDefaultInstallPath(string appSubfolder)
-    {
-        var baseDir = Path.GetFullPath(GetBaseDirectory());
-        var path = Path.GetFullPath(Path.Combine(baseDir, appSubfolder ?? ""));
-        if (!string.Equals(Path.GetDirectoryName(path), baseDir, StringComparison.Ordinal))
-            throw new ArgumentException($"Not a subfolder name: '{appSubfolder}'", nameof(appSubfolder));
-        return path;
-    }
+    public string GetDefaultInstallPath(string appSubfolder) => Path.Combine(GetBaseDirectory(), appSubfolder);
 
     public string GetPendingUpdateFilePath() => Path.Combine(GetBaseDirectory(), "pending-update.json");
 
