@@ -32,6 +32,9 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        LanguageSelector.ItemTemplate = CreateTextItemTemplate();
+        TabsList.ItemsPanel = CreateTabsPanelTemplate();
+        TabsList.ItemTemplate = CreateTabButtonTemplate();
 
         // Get localization service and subscribe to language changes
         _localization = App.Services?.GetService(typeof(ILocalizationService)) as ILocalizationService;

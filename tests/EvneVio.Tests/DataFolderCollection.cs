@@ -1,0 +1,6 @@
+using Xunit;
+
+namespace EvneVio.Tests;
+
+[CollectionDefinition("DataFolder", DisableParallelization = true)]
+public class DataFolderCollection {}
