@@ -11,6 +11,9 @@
 # Environment (all optional):
 #   PORT=5080  RELEASE_ROOT=<temp dir>  XDG_DATA_HOME=<temp dir>  GAME_VERSION=1.0.0  GAME_BUILD=1
 #   GAME_EXIT_CODE=0 (read by the stand-in game; try 42)
+#   HOSTS=on|off  (off: the server publishes no hosts entries). Note: on Linux the launcher's
+#   HostsService edits /etc/hosts itself; run as root it adds game.lorvotix.test -> 127.0.0.2 and
+#   api.lorvotix.test -> 127.0.0.3 there (uninstall removes them); as a normal user it is refused.
 # Publishing a newer build while the launcher runs: in another shell, restart only the server on
 # the same root with a higher build, e.g.
 #   kill <server pid printed below>
@@ -28,7 +31,7 @@ dotnet build "$repo/003_EvneVio" -v q -nologo
 server_log="$RELEASE_ROOT.server.log"
 dotnet "$repo/stubs/ReleaseServer/bin/Debug/net10.0/ReleaseServer.dll" \
   --port "$PORT" --root "$RELEASE_ROOT" --game "$repo/stubs/game" \
-  --version "${GAME_VERSION:-1.0.0}" --build "${GAME_BUILD:-1}" \
+  --version "${GAME_VERSION:-1.0.0}" --build "${GAME_BUILD:-1}" --hosts "${HOSTS:-on}" \
   --launcher-config "$XDG_DATA_HOME/LorvoTix/config.json" > "$server_log" 2>&1 &
 server_pid=$!
 trap 'kill "$server_pid" 2>/dev/null || true' EXIT

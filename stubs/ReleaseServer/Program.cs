@@ -15,8 +15,8 @@
  * Arguments: --urls http://127.0.0.1:PORT | --port PORT (default 5080), --root DIR (default a temp
  * folder), --game DIR (default stubs/game), --version 1.0.0, --build 1, --min-build 1,
  * --min-version 1.0.0, --revoked 2,3, --changelog TEXT, --alert info|warning|danger|off,
- * --launcher-config FILE (writes manifestUrl/configUrl/disableUrlMigration into that launcher
- * config.json, keeping its other keys).
+ * --hosts off (no hosts entries in either JSON), --launcher-config FILE (writes manifestUrl,
+ * configUrl and disableUrlMigration into that launcher config.json, keeping its other keys).
  */
 using System.IO.Compression;
 using System.Security.Cryptography;
@@ -136,7 +136,7 @@ void BuildReleaseTree()
     WriteJson(Path.Combine(buildDir, fileManifestName), fileManifest);
     Directory.Delete(staging, recursive: true);
 
-    var hosts = new List<HostEntry>
+    List<HostEntry>? hosts = Opt("hosts", "on") == "off" ? null : new()
     {
         new() { Domain = "game.lorvotix.test", Target = "127.0.0.2" },
         new() { Domain = "api.lorvotix.test", Target = "127.0.0.3" },
