@@ -11,14 +11,23 @@
 # Environment (all optional):
 #   PORT=5080  RELEASE_ROOT=<temp dir>  XDG_DATA_HOME=<temp dir>  GAME_VERSION=1.0.0  GAME_BUILD=1
 #   GAME_EXIT_CODE=0 (read by the stand-in game; try 42)
-#   HOSTS=on|off  (off: the server publishes no hosts entries). Note: on Linux the launcher's
-#   HostsService edits /etc/hosts itself; run as root it adds game.lorvotix.test -> 127.0.0.2 and
-#   api.lorvotix.test -> 127.0.0.3 there (uninstall removes them); as a normal user it is refused.
+#   HOSTS=on|off  (off: the server publishes no hosts entries). On Linux the launcher's
+#   HostsService edits /etc/hosts itself, so as root this script runs in a private mount namespace
+#   with a throwaway copy of /etc bound over /etc; the machine's real hosts file is not touched.
 # Publishing a newer build while the launcher runs: in another shell, restart only the server on
 # the same root with a higher build, e.g.
 #   kill <server pid printed below>
 #   dotnet stubs/ReleaseServer/bin/Debug/net10.0/ReleaseServer.dll --port $PORT --root $RELEASE_ROOT --version 1.0.1 --build 2
 set -euo pipefail
+
+if [ "${PRIVATE_ETC:-}" != 1 ] && [ "$(id -u)" = 0 ]; then
+  exec env PRIVATE_ETC=1 unshare -m --propagation private bash "$0" "$@"
+fi
+if [ "${PRIVATE_ETC:-}" = 1 ]; then
+  etc_copy=$(mktemp -d)
+  cp -a /etc/. "$etc_copy/"
+  mount --bind "$etc_copy" /etc
+fi
 
 repo="$(cd "$(dirname "$0")/.." && pwd)"
 PORT="${PORT:-5080}"
