@@ -701,12 +701,14 @@ public class HostsService : IHostsService
     }
 
     /// <summary>
-    /// Checks if all required entries match the current hosts file.
+    /// Checks if our section holds exactly the required entries (an extra entry is a mismatch).
     /// </summary>
     public bool EntriesMatch(IEnumerable<HostEntry> expected)
     {
         var expectedList = expected.ToList();
         var current = GetCurrentEntries();
+        if (current.Count != expectedList.Count)
+            return false;
 
         foreach (var entry in expectedList)
         {
