@@ -482,6 +482,8 @@ public partial class LauncherViewModel : ViewModelBase
             if (App.IsUiDevMode)
             {
                 _logger.LogWarning("HS_LAUNCHER_UI_DEV enabled; skipping update checks and install detection.");
+                // SetState first: it enables Play for Ready, which the lines below turn off again.
+                SetState(LauncherState.Ready, "UI Dev Mode");
                 LauncherAppVersionText = "DEV";
                 CurrentVersion = "--";
                 LatestVersion = "";
@@ -490,7 +492,6 @@ public partial class LauncherViewModel : ViewModelBase
                 CanUpdate = false;
                 CanCancel = false;
                 CanShowMenu = false;
-                SetState(LauncherState.Ready, "UI Dev Mode");
                 return;
             }
 
@@ -1425,8 +1426,9 @@ public partial class LauncherViewModel : ViewModelBase
                 SetState(LauncherState.Ready, L("Status.VerificationPassed"));
                 CanPlay = true;
             }
-            else if (result.Error != null)
+            else if (result.InvalidFiles.Count + result.MissingFiles.Count == 0)
             {
+                // Only a failed check has no file lists; a mismatch carries an Error summary too.
                 SetError(L("Error.VerificationFailed", result.Error));
             }
             else
@@ -1434,6 +1436,7 @@ public partial class LauncherViewModel : ViewModelBase
                 var corruptedCount = result.InvalidFiles.Count + result.MissingFiles.Count;
                 SetError(L("Error.FilesCorrupted", corruptedCount));
                 CanUpdate = true; // Allow re-install
+                _pendingDecision = _manifestService.EvaluateUpdate(manifest, null, null); // the latest build, as for a fresh install
             }
         }
         catch (OperationCanceledException)
