@@ -288,6 +288,8 @@ public class UpdateService : IUpdateService
 
             if (!downloadResult.Success)
             {
+                // DownloadService reports a cancel as a failed result; it is a cancellation here.
+                token.ThrowIfCancellationRequested();
                 SetStage(UpdateStage.Failed, "Download failed");
                 return UpdateResult.Failed(downloadResult.Error ?? "Download failed");
             }

@@ -1109,6 +1109,7 @@ public partial class LauncherViewModel : ViewModelBase
                     Success = installResult.Success,
                     Error = installResult.Error,
                     NewVersion = installResult.InstalledVersion,
+                    WasCancelled = _cts.IsCancellationRequested, // InstallResult carries no cancel flag
                 };
             }
             else
