@@ -1,4 +1,3 @@
-using System.ComponentModel;
 using System.IO.Compression;
 using System.Reflection;
 using System.Text.Json;
@@ -16,7 +15,7 @@ namespace EvneVio.Tests;
 [Collection("DataFolder")]
 public class LauncherInstallTests
 {
-    private static LauncherViewModel Install(LauncherHarness h)
+    private static LauncherViewModel StartAndInstallOrUpdate(LauncherHarness h)
     {
         var launcher = h.StartLauncher();
         LauncherHarness.Run(launcher.UpdateOrInstallCommand.ExecuteAsync(null));
@@ -34,6 +33,7 @@ public class LauncherInstallTests
         var launcher = h.StartLauncher();
         var hosts = h.Get<IHostsService>();
         LauncherHarness.Run(hosts.RemoveAllEntriesAsync());
+        Assert.DoesNotContain("game.lorvotix.test", File.ReadAllText("/etc/hosts"));
         var picked = "/";
         launcher.FolderPickerCallback = _ => Task.FromResult<string?>(picked);
 
@@ -57,7 +57,7 @@ public class LauncherInstallTests
         Assert.True(File.GetUnixFileMode(Path.Combine(target, "LorvoTixRoK")).HasFlag(UnixFileMode.UserExecute));
         Assert.Equal("version 1.0.0 build 1", BuildText(target));
         Assert.Contains("\"build\": 1", File.ReadAllText(Path.Combine(target, "version.json")));
-        Assert.Contains("127.0.0.2 game.lorvotix.test", File.ReadAllText("/etc/hosts"));
+        Assert.Contains("127.0.0.2\tgame.lorvotix.test", File.ReadAllText("/etc/hosts"));
     }
 
     [AvaloniaFact]
@@ -66,17 +66,17 @@ public class LauncherInstallTests
         using var h = new LauncherHarness(new() { ["maxBackups"] = 1 });
         var backups = Path.Combine(h.BaseDir, "backups");
         h.Publish("1.0.0", 1);
-        Install(h);
+        StartAndInstallOrUpdate(h);
 
         h.Publish("1.0.1", 2);
-        var launcher = Install(h);
+        var launcher = StartAndInstallOrUpdate(h);
         Assert.True(launcher.CanPlay);
         Assert.Equal("1.0.1", launcher.CurrentVersion);
         Assert.Equal("version 1.0.1 build 2", BuildText(h.InstallDir));
         Assert.Equal("version 1.0.0 build 1", BuildText(Assert.Single(Directory.GetDirectories(backups))));
 
         h.Publish("1.0.2", 3);
-        Install(h);
+        StartAndInstallOrUpdate(h);
         Assert.Equal("version 1.0.2 build 3", BuildText(h.InstallDir));
         Assert.Equal("version 1.0.1 build 2", BuildText(Assert.Single(Directory.GetDirectories(backups))));
 
@@ -92,15 +92,15 @@ public class LauncherInstallTests
         h.Publish("1.0.0", 1);
         var launcher = h.StartLauncher();
         var cancel = true;
-        PropertyChangedEventHandler cancelOnDownload = (_, e) =>
+        // The user cancels as the download stage starts; DownloadService then stops on the token.
+        h.Get<IUpdateService>().ProgressChanged += (_, e) =>
         {
-            if (cancel && e.PropertyName == nameof(LauncherViewModel.State) && launcher.State == LauncherState.Downloading)
-                launcher.CancelCommand.Execute(null);
+            if (cancel && e.Stage == UpdateStage.Downloading) launcher.CancelCommand.Execute(null);
         };
-        launcher.PropertyChanged += cancelOnDownload;
 
         LauncherHarness.Run(launcher.UpdateOrInstallCommand.ExecuteAsync(null));
         Assert.Equal(LauncherState.UpdateAvailable, launcher.State);
+        Assert.Equal(h.Get<ILocalizationService>().GetString("Status.UpdateCancelled"), launcher.StatusMessage);
         Assert.True(launcher.CanUpdate);
         Assert.False(launcher.CanPlay);
         Assert.False(Directory.Exists(h.InstallDir));
@@ -111,7 +111,6 @@ public class LauncherInstallTests
 
         h.Publish("1.0.1", 2);
         launcher = h.StartLauncher();
-        launcher.PropertyChanged += cancelOnDownload;
         cancel = true;
         LauncherHarness.Run(launcher.UpdateOrInstallCommand.ExecuteAsync(null));
         Assert.Equal(LauncherState.UpdateAvailable, launcher.State);
@@ -124,7 +123,7 @@ public class LauncherInstallTests
     {
         using var h = new LauncherHarness();
         h.Publish("1.0.0", 1);
-        Install(h);
+        StartAndInstallOrUpdate(h);
         h.Publish("1.0.1", 2);
 
         // Nothing in the program stages an update, so the test writes what ApplyStagedUpdateAsync
@@ -153,7 +152,7 @@ public class LauncherInstallTests
     {
         using var h = new LauncherHarness();
         h.Publish("1.0.0", 1);
-        var launcher = Install(h);
+        var launcher = StartAndInstallOrUpdate(h);
 
         // The private timer runs every 5 minutes; a test cannot wait that long, so it is shortened.
         var timer = (System.Timers.Timer)typeof(LauncherViewModel)
