@@ -51,6 +51,7 @@ public class LauncherInstallTests
         Assert.Equal(LauncherState.Ready, launcher.State);
         Assert.True(launcher.CanPlay);
         Assert.Equal("1.0.0", launcher.CurrentVersion);
+        Assert.False(launcher.IsUpdateMandatory);
         Assert.Subset(states, new HashSet<LauncherState> { LauncherState.Downloading, LauncherState.Verifying, LauncherState.Extracting, LauncherState.Applying });
         using (var config = JsonDocument.Parse(File.ReadAllText(Path.Combine(h.BaseDir, "config.json"))))
             Assert.Equal(target, config.RootElement.GetProperty("installPath").GetString());

@@ -1130,6 +1130,7 @@ public partial class LauncherViewModel : ViewModelBase
                 SetState(LauncherState.Ready, isInstall ? L("Status.InstallationComplete") : L("Status.UpdateComplete"));
                 CanPlay = true;
                 _pendingDecision = null;
+                IsUpdateMandatory = false;
             }
             else if (result.WasCancelled)
             {
