@@ -1,7 +1,6 @@
 /*
  * Checks a proposed install directory for one app and reports the outcome in an
- * InstallPathValidationResult. IsProtectedPath
- * answers the system-location question on its own.
+ * InstallPathValidationResult. IsProtectedPath answers the system-location question on its own.
  */
 namespace EvneVio.Core.Services;
 
