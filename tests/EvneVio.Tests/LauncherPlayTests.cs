@@ -140,11 +140,18 @@ public class LauncherPlayTests
     }
 
     [AvaloniaFact]
-    public void SelectApplication_ComingSoonShowsItsPageWithoutPlay_AndIsRestoredAtNextStart()
+    public void SelectApplication_ComingSoonShowsItsPageWithoutPlay_KeepsThePickedFolder_AndIsRestoredAtNextStart()
     {
         using var h = new LauncherHarness();
         h.Publish("1.0.0", 1);
+        var config = Path.Combine(h.BaseDir, "config.json");
+        string? Setting(string name) => JsonDocument.Parse(File.ReadAllText(config)).RootElement.GetProperty(name).GetString();
         var window = StartWindow(h, w => w.Launcher.State == LauncherState.UpdateAvailable && w.IsAlertVisible);
+        var target = Path.Combine(h.DataDir, "Games", "LorvoTix");
+        window.Launcher.FolderPickerCallback = _ => Task.FromResult<string?>(Path.GetDirectoryName(target));
+        LauncherHarness.Run(window.Launcher.UpdateOrInstallCommand.ExecuteAsync(null));
+        Assert.Equal(target, Setting("installPath"));
+        var game = window.SelectedApplication!;
         var comingSoon = window.Applications.Single(a => a.IsComingSoon);
 
         window.SelectApplicationCommand.Execute(comingSoon);
@@ -152,8 +159,15 @@ public class LauncherPlayTests
         Assert.False(window.Launcher.CanPlay);
         LauncherHarness.WaitFor(() => window.FeaturesHtml.Contains(L(h, "Html.CoD.ComingSoonTitle")));
         Assert.Empty(window.ContentTabs);
-        LauncherHarness.WaitFor(() => JsonDocument.Parse(File.ReadAllText(Path.Combine(h.BaseDir, "config.json")))
-            .RootElement.GetProperty("selectedAppId").GetString() == comingSoon.Id);
+        LauncherHarness.WaitFor(() => Setting("selectedAppId") == comingSoon.Id);
+        window.SelectApplicationCommand.Execute(game);
+        LauncherHarness.WaitFor(() => Setting("selectedAppId") == game.Id);
+        Assert.Equal(target, Setting("installPath"));
+
+        var installed = StartWindow(h, w => w.Launcher.State == LauncherState.Ready);
+        Assert.True(installed.Launcher.CanPlay);
+        installed.SelectApplicationCommand.Execute(installed.Applications.Single(a => a.IsComingSoon));
+        LauncherHarness.WaitFor(() => Setting("selectedAppId") == comingSoon.Id);
 
         // The alert is shown during the update check, before the window's own last step.
         var next = StartWindow(h, w => w.IsAlertVisible && w.Launcher.StatusMessage == L(h, "Status.ComingSoon"));

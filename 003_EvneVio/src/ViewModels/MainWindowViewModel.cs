@@ -288,11 +288,8 @@ public partial class MainWindowViewModel : ViewModelBase
 
     private async void SaveSelectedAppAsync(string appId)
     {
-        // Use the cached config — avoids reading from disk on every app selection.
-        if (_cachedConfig == null)
-        {
-            _cachedConfig = await _configurationService.LoadAsync();
-        }
+        // Read what config.json holds now, so settings saved since start-up are kept.
+        _cachedConfig = await _configurationService.LoadAsync();
         _cachedConfig.SelectedAppId = appId;
         await _configurationService.SaveAsync(_cachedConfig);
     }

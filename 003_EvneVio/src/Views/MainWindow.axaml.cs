@@ -93,7 +93,7 @@ public partial class MainWindow : Window
         var result = await topLevel.StorageProvider.OpenFolderPickerAsync(options);
         if (result.Count > 0)
         {
-            return result[0].Path.LocalPath;
+            return result[0].TryGetLocalPath();
         }
 
         return null;
