@@ -12,11 +12,11 @@
  * Sizes and checksums are computed from the files. Starting it again on the same --root with a
  * higher --build publishes that build; the older build folders stay.
  *
- * Arguments: --urls http://127.0.0.1:PORT | --port PORT (default 5080), --root DIR (default a temp
- * folder), --game DIR (default stubs/game), --version 1.0.0, --build 1, --min-build 1,
- * --min-version 1.0.0, --revoked 2,3, --changelog TEXT, --alert info|warning|danger|off,
- * --hosts off (no hosts entries in either JSON), --launcher-config FILE (writes manifestUrl,
- * configUrl and disableUrlMigration into that launcher config.json, keeping its other keys).
+ * Arguments: --port PORT (default 5080), --root DIR (default a temp folder), --game DIR (default
+ * stubs/game), --version 1.0.0, --build 1, --min-build 1, --min-version 1.0.0, --revoked 2,3,
+ * --changelog TEXT, --alert info|warning|danger|off, --hosts off (no hosts entries in either
+ * JSON), --launcher-config FILE (writes manifestUrl, configUrl and disableUrlMigration into that
+ * launcher config.json, keeping its other keys).
  */
 using System.IO.Compression;
 using System.Security.Cryptography;
@@ -29,16 +29,8 @@ using Microsoft.Extensions.FileProviders;
 var opts = ParseArgs(args);
 string Opt(string name, string fallback) => opts.TryGetValue(name, out var v) ? v : fallback;
 
-// Address: only loopback is accepted, and the server always binds 127.0.0.1.
-int port;
-if (opts.TryGetValue("urls", out var urls))
-{
-    var first = new Uri(urls.Split(';')[0]);
-    if (first.Host != "127.0.0.1" && first.Host != "localhost")
-        return Fail($"--urls must be on 127.0.0.1 (got {first.Host})");
-    port = first.Port;
-}
-else port = int.Parse(Opt("port", "5080"));
+// The server always binds 127.0.0.1.
+var port = int.Parse(Opt("port", "5080"));
 if (port <= 0) return Fail("a fixed port is needed (the manifests carry absolute URLs)");
 var baseUrl = $"http://127.0.0.1:{port}";
 
@@ -164,7 +156,6 @@ void BuildReleaseTree()
     manifest.Platforms.Windows.FileManifestUrl = $"{buildUrl}/{fileManifestName}";
     manifest.Platforms.Windows.ZipChecksum = Sha256(zipPath);
     manifest.Platforms.Windows.ZipSizeBytes = new FileInfo(zipPath).Length;
-    manifest.Platforms.Linux.DownloadUrl = $"{buildUrl}/{zipName}";
     WriteJson(Path.Combine(releases, "manifest.json"), manifest);
 
     var alert = Opt("alert", "info");

@@ -61,7 +61,7 @@ public sealed class LauncherHarness : IDisposable
         foreach (var arg in new[]
                  {
                      Path.Combine(RepoRoot, "stubs", "ReleaseServer", "bin", BuildConfiguration, "net10.0", "ReleaseServer.dll"),
-                     "--urls", ServerUrl, "--root", ReleaseRoot, "--game", Path.Combine(RepoRoot, "stubs", "game"),
+                     "--port", _port.ToString(), "--root", ReleaseRoot, "--game", Path.Combine(RepoRoot, "stubs", "game"),
                      "--version", version, "--build", build.ToString(),
                  }.Concat(extraArgs))
             start.ArgumentList.Add(arg);
