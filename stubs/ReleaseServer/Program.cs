@@ -12,10 +12,11 @@
  * Sizes and checksums are computed from the files. Starting it again on the same --root with a
  * higher --build publishes that build; the older build folders stay.
  *
+ * The manifest's minimum supported release is version 1.0.0, build 1.
+ *
  * Arguments: --port PORT (default 5080), --root DIR (default a temp folder), --game DIR (default
- * stubs/game), --version 1.0.0, --build 1, --min-build 1, --min-version 1.0.0, --revoked 2,3,
- * --changelog TEXT, --alert info|warning|danger|off, --hosts off (no hosts entries in either
- * JSON), --launcher-config FILE (writes manifestUrl, configUrl and disableUrlMigration into that
+ * stubs/game), --version 1.0.0, --build 1, --alert info|warning|danger|off, --hosts off (no hosts
+ * entries in either JSON), --launcher-config FILE (writes manifestUrl, configUrl and disableUrlMigration into that
  * launcher config.json, keeping its other keys).
  */
 using System.IO.Compression;
@@ -31,7 +32,6 @@ string Opt(string name, string fallback) => opts.TryGetValue(name, out var v) ? 
 
 // The server always binds 127.0.0.1.
 var port = int.Parse(Opt("port", "5080"));
-if (port <= 0) return Fail("a fixed port is needed (the manifests carry absolute URLs)");
 var baseUrl = $"http://127.0.0.1:{port}";
 
 var version = Opt("version", "1.0.0");
@@ -134,7 +134,6 @@ void BuildReleaseTree()
         new() { Domain = "api.lorvotix.test", Target = "127.0.0.3" },
     };
     var buildUrl = $"{baseUrl}/releases/builds/{build}";
-    var minVersion = Opt("min-version", "1.0.0");
     var manifest = new ReleaseManifest
     {
         Channel = "prod",
@@ -143,14 +142,11 @@ void BuildReleaseTree()
             Version = version,
             Build = build,
             Notes = $"Stand-in build {build}",
-            Changelog = Opt("changelog", $"Version {version} (build {build}) of the stand-in game."),
+            Changelog = $"Version {version} (build {build}) of the stand-in game.",
             PublishedUtc = DateTime.UtcNow.ToString("o"),
         },
-        MinSupported = new ReleaseVersionInfo { Version = minVersion, Build = int.Parse(Opt("min-build", "1")) },
+        MinSupported = new ReleaseVersionInfo { Version = "1.0.0", Build = 1 },
         Hosts = hosts,
-        RevokedBuilds = opts.TryGetValue("revoked", out var revoked)
-            ? revoked.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(int.Parse).ToList()
-            : null,
     };
     manifest.Platforms.Windows.DownloadUrl = $"{buildUrl}/{zipName}";
     manifest.Platforms.Windows.FileManifestUrl = $"{buildUrl}/{fileManifestName}";
@@ -204,12 +200,10 @@ void WriteLauncherConfig(string path)
     Console.WriteLine($"Launcher config: {path}");
 }
 
-// Written to a temp file and moved, so a client never reads half a file.
 void WriteJson<T>(string path, T value)
 {
     Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-    File.WriteAllText(path + ".tmp", JsonSerializer.Serialize(value, json));
-    File.Move(path + ".tmp", path, overwrite: true);
+    File.WriteAllText(path, JsonSerializer.Serialize(value, json));
 }
 
 static string Html(string lang, string title, string text)

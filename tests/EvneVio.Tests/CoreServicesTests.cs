@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using EvneVio.Core;
@@ -115,10 +114,7 @@ public sealed class CoreServicesTests : IDisposable
 
         public Server()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-            probe.Stop();
+            Url = $"http://127.0.0.1:{LauncherHarness.FreePort()}/";
             _listener.Prefixes.Add(Url);
             _listener.Start();
             _ = Task.Run(ServeAsync);

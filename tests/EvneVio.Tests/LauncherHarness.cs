@@ -127,7 +127,7 @@ public sealed class LauncherHarness : IDisposable
     private const string BuildConfiguration = "Release";
 #endif
 
-    private static int FreePort()
+    public static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();

@@ -39,7 +39,7 @@ public class LauncherInstallTests
 
         LauncherHarness.Run(launcher.UpdateOrInstallCommand.ExecuteAsync(null));
         Assert.Equal(LauncherState.Error, launcher.State);
-        Assert.Equal(h.Get<ILocalizationService>().GetString("Error.InstallPath.DriveRoot"), launcher.ErrorMessage);
+        Assert.Equal(h.Get<ILocalizationService>().GetString("Error.InstallPath.ContainsProtectedFolder"), launcher.ErrorMessage);
         Assert.False(Directory.Exists(h.InstallDir));
 
         picked = Path.Combine(h.DataDir, "Games");

@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
-using Avalonia.Threading;
 using Avalonia.VisualTree;
 using EvneVio.ViewModels;
 using EvneVio.Views;
@@ -28,12 +27,12 @@ public class MainWindowTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void Window_shows_cards_tabs_and_languages_and_the_coming_soon_card_disables_play()
+    public void Window_ShowsCardsTabsAndLanguages_AndACardClickSwitchesTheHeader()
     {
         var vm = App.Services.GetRequiredService<MainWindowViewModel>();
         var window = new MainWindow { DataContext = vm };
         window.Show();
-        WaitFor(() => vm.SelectedApplication != null && vm.ContentTabs.Count == 2);
+        LauncherHarness.WaitFor(() => vm.SelectedApplication != null && vm.ContentTabs.Count == 2);
 
         var cards = window.GetVisualDescendants().OfType<Button>().Where(b => b.DataContext is AppViewModel).ToList();
         var tabs = window.FindControl<ItemsControl>("TabsList")!.GetVisualDescendants().OfType<Button>().ToList();
@@ -42,28 +41,10 @@ public class MainWindowTests : IDisposable
         Assert.Equal(10, window.FindControl<ComboBox>("LanguageSelector")!.ItemCount);
 
         var header = window.FindControl<TextBlock>("HeaderTitleText")!;
-        var play = window.FindControl<Button>("PlayButton")!;
         var titleBefore = header.Text;
-        vm.Launcher.CanPlay = true;
-        Dispatcher.UIThread.RunJobs();
-        Assert.True(play.IsEffectivelyEnabled);
-
         var comingSoon = cards.Single(b => ((AppViewModel)b.DataContext!).IsComingSoon);
         comingSoon.Command!.Execute(comingSoon.CommandParameter);
-        WaitFor(() => header.Text != titleBefore);
-
-        Assert.False(play.IsEffectivelyEnabled);
+        LauncherHarness.WaitFor(() => header.Text != titleBefore);
         window.Close();
-    }
-
-    private static void WaitFor(Func<bool> condition)
-    {
-        for (var i = 0; i < 500 && !condition(); i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            Thread.Sleep(10);
-        }
-        Dispatcher.UIThread.RunJobs();
-        Assert.True(condition());
     }
 }

@@ -97,10 +97,9 @@ public class InstallPathValidator : IInstallPathValidator
         }
 
         // Check if it's a drive root (e.g., C:\, D:\) - BLOCK
-        var pathRoot = Path.GetPathRoot(Path.GetFullPath(path));
+        var pathRoot = Path.GetPathRoot(normalizedPath);
         // For "C:\" the normalised path is "C:" and the root "C:\" trims to "C:", so the two
-        // match. "C:\Games" has the same root but differs from it, so validation continues. The
-        // root comes from the untrimmed path, because "/" trims to "", which has no root.
+        // match. "C:\Games" has the same root but differs from it, so validation continues.
         if (!string.IsNullOrEmpty(pathRoot) &&
             normalizedPath.Equals(pathRoot.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar),
                 StringComparison.OrdinalIgnoreCase))

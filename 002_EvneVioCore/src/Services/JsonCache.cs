@@ -1,9 +1,8 @@
 /*
  * The JSON plumbing that ManifestService and CdnConfigService share: fetch a document over HTTP,
  * and read or write the copy each keeps in a file under the data folder. A failed fetch or read
- * gives null, except a cancellation the caller asked for, which throws. A write goes through a
- * temporary file, so a reader never sees half a file; a write failure is logged and swallowed, so
- * it never turns a good fetch into a failed one.
+ * gives null, except a cancellation the caller asked for, which throws. A write failure is logged
+ * and swallowed, so it never turns a good fetch into a failed one.
  */
 using Microsoft.Extensions.Logging;
 using System.Text.Json;
@@ -50,9 +49,7 @@ internal static class JsonCache
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-            var tempPath = $"{path}.{Guid.NewGuid():N}.tmp";
-            await File.WriteAllTextAsync(tempPath, JsonSerializer.Serialize(value));
-            File.Move(tempPath, path, overwrite: true);
+            await File.WriteAllTextAsync(path, JsonSerializer.Serialize(value));
         }
         catch (Exception ex)
         {

@@ -65,21 +65,9 @@ public class LocalizationService : ILocalizationService
             : key;
 
     /// <summary>
-    /// Formats with the current culture; a text whose placeholders do not fit the arguments is
-    /// returned unformatted rather than throwing.
+    /// Formats with the current culture.
     /// </summary>
-    public string GetString(string key, params object[] args)
-    {
-        var text = GetString(key);
-        try
-        {
-            return string.Format(CurrentCulture, text, args);
-        }
-        catch (FormatException)
-        {
-            return text;
-        }
-    }
+    public string GetString(string key, params object[] args) => string.Format(CurrentCulture, GetString(key), args);
 
     /// <summary>
     /// Only this service's CurrentCulture changes; the thread's CultureInfo settings are left alone.
