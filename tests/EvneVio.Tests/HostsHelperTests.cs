@@ -63,6 +63,16 @@ public class HostsHelperTests : IDisposable
 
         Assert.Equal(0, Run("restore").Code);
         Assert.Contains("game.lorvotix.test", File.ReadAllText(HostsPath));
+
+        // A section whose end marker was removed: the lines after its start stay.
+        const string broken = "# LorvoTix Launcher - DO NOT EDIT BELOW\n10.0.0.5 nas.home\n";
+        File.WriteAllText(HostsPath, broken);
+        Assert.Equal(0, Run("apply", "--input", input).Code);
+        Assert.Contains("10.0.0.5 nas.home", File.ReadAllText(HostsPath));
+        Assert.Equal(0, Run("verify", "--input", input).Code);
+        File.WriteAllText(HostsPath, broken);
+        Assert.Equal(0, Run("remove").Code);
+        Assert.Contains("10.0.0.5 nas.home", File.ReadAllText(HostsPath));
     }
 
     [Fact]

@@ -55,6 +55,15 @@ public class HostsServiceTests
         Assert.True((await hosts.RemoveAllEntriesAsync()).Success);
         Assert.Equal(Original.TrimEnd('\n'), Hosts());
         Assert.Empty(hosts.GetCurrentEntries());
+
+        // A section whose end marker was removed: the lines after its start stay.
+        var broken = Original + Start + "\n10.0.0.5\tnas.home\n";
+        File.WriteAllText("/etc/hosts", broken);
+        Assert.True((await hosts.ApplyHostEntriesAsync(new[] { Game })).Success);
+        Assert.Equal(Original + Section(Game) + "\n10.0.0.5\tnas.home", Hosts());
+        File.WriteAllText("/etc/hosts", broken);
+        Assert.True((await hosts.RemoveAllEntriesAsync()).Success);
+        Assert.Equal(Original + "10.0.0.5\tnas.home", Hosts());
     }
 
     [Fact]

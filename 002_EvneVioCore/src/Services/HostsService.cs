@@ -839,6 +839,7 @@ public class HostsService : IHostsService
             var updatedLines = new List<string>();
             var hasOurMarker = false;
             var inOurSection = false;
+            var sectionLines = new List<string>();
 
             foreach (var line in lines)
             {
@@ -856,13 +857,26 @@ public class HostsService : IHostsService
                 else if (line.Trim() == MarkerEnd)
                 {
                     inOurSection = false;
+                    sectionLines.Clear();
                     updatedLines.Add(line);
                 }
                 else if (!inOurSection)
                 {
                     updatedLines.Add(line);
                 }
-                // Skip old entries while in our section managed above
+                else
+                {
+                    // Old entries are skipped once the end marker confirms they were ours
+                    sectionLines.Add(line);
+                }
+            }
+
+            // Without an end marker nothing shows where the old section ended: the new section is
+            // closed here and every line after the start marker is kept.
+            if (inOurSection)
+            {
+                updatedLines.Add(MarkerEnd);
+                updatedLines.AddRange(sectionLines);
             }
 
             // Add our section if it doesn't exist
@@ -898,6 +912,7 @@ public class HostsService : IHostsService
             var lines = await ReadHostsFileAsync();
             var updatedLines = new List<string>();
             var inOurSection = false;
+            var sectionLines = new List<string>();
 
             foreach (var line in lines)
             {
@@ -909,12 +924,23 @@ public class HostsService : IHostsService
                 if (line.Trim() == MarkerEnd)
                 {
                     inOurSection = false;
+                    sectionLines.Clear();
                     continue; // Skip marker line
                 }
                 if (!inOurSection)
                 {
                     updatedLines.Add(line);
                 }
+                else
+                {
+                    sectionLines.Add(line);
+                }
+            }
+
+            // Without an end marker the lines after the start marker may be the user's: they stay.
+            if (inOurSection)
+            {
+                updatedLines.AddRange(sectionLines);
             }
 
             // Clean up trailing empty lines

@@ -68,6 +68,7 @@ public static class HostsFileManager
         var newLines = new List<string>();
         var foundExistingSection = false;
         var insideOurSection = false;
+        var sectionLines = new List<string>();
 
         foreach (var line in currentLines)
         {
@@ -91,6 +92,7 @@ public static class HostsFileManager
             if (line.Trim() == MarkerEnd)
             {
                 insideOurSection = false;
+                sectionLines.Clear();
                 newLines.Add(line);
                 continue;
             }
@@ -99,6 +101,18 @@ public static class HostsFileManager
             {
                 newLines.Add(line);
             }
+            else
+            {
+                sectionLines.Add(line);
+            }
+        }
+
+        // Without an end marker nothing shows where the old section ended: the new section is
+        // closed here and every line after the start marker is kept.
+        if (insideOurSection)
+        {
+            newLines.Add(MarkerEnd);
+            newLines.AddRange(sectionLines);
         }
 
         // If no existing section found, add one at the end
@@ -170,6 +184,7 @@ public static class HostsFileManager
         var insideOurSection = false;
         var sectionStartIndex = -1;
         var sectionEndIndex = -1;
+        var sectionLines = new List<string>();
 
         for (var i = 0; i < currentLines.Count; i++)
         {
@@ -183,11 +198,22 @@ public static class HostsFileManager
             {
                 sectionEndIndex = i;
                 insideOurSection = false;
+                sectionLines.Clear();
             }
             else if (!insideOurSection)
             {
                 newLines.Add(currentLines[i]);
             }
+            else
+            {
+                sectionLines.Add(currentLines[i]);
+            }
+        }
+
+        // Without an end marker the lines after the start marker may be the user's: they stay.
+        if (insideOurSection)
+        {
+            newLines.AddRange(sectionLines);
         }
 
         // Remove trailing empty lines left behind by our section
