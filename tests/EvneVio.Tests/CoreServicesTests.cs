@@ -99,13 +99,38 @@ public sealed class CoreServicesTests : IDisposable
         Assert.Null(await content.FetchHtmlAsync("updates", "en"));
     }
 
+    [Fact]
+    public async Task Download_ResumesThePartialFile_AndKeepsItOnAnErrorStatus()
+    {
+        var downloads = new DownloadService(NullLogger<DownloadService>.Instance, _http);
+        var path = Path.Combine(_dataHome, "game.zip");
+        _server.Routes["/game.zip"] = "0123456789abcdef";
+        await File.WriteAllTextAsync(path + ".partial", "0123");
+
+        Assert.False((await downloads.DownloadWithResumeAsync(_server.Url + "gone.zip", path, 16)).Success);
+        Assert.Equal("0123", await File.ReadAllTextAsync(path + ".partial"));
+
+        // Another process holds the partial file for the first two opens; the 206 tail is appended.
+        var held = new FileStream(path + ".partial", FileMode.Open, FileAccess.Read, FileShare.None);
+        _ = Task.Delay(1500).ContinueWith(_ => held.Dispose());
+        Assert.True((await downloads.DownloadWithResumeAsync(_server.Url + "game.zip", path, 16)).Success);
+        Assert.Equal("0123456789abcdef", await File.ReadAllTextAsync(path));
+    }
+
+    [Fact]
+    public void Typography_SplitsMixedScriptWords_ButNotScriptOrStyleCode()
+    {
+        var html = HtmlTypography.Apply("<body><style>p{content:'B世'}</style><script>var s='D世';</script><p>E世</p></body>", "en");
+        Assert.Equal("<body><style>p{content:'B世'}</style><script>var s='D世';</script><p><span>E</span><span>世</span></p></body>", html);
+    }
+
     private async Task WriteConfigAsync(LauncherConfig config)
     {
         Directory.CreateDirectory(_config.GetBaseDirectory());
         await File.WriteAllTextAsync(_config.GetConfigFilePath(), JsonSerializer.Serialize(config));
     }
 
-    /// <summary>Serves Routes on a free 127.0.0.1 port; any other path gets 404.</summary>
+    /// <summary>Serves Routes on a free 127.0.0.1 port, with "Range: bytes=N-"; any other path gets 404.</summary>
     private sealed class Server : IDisposable
     {
         private readonly HttpListener _listener = new();
@@ -129,6 +154,12 @@ public sealed class CoreServicesTests : IDisposable
                 var found = Routes.TryGetValue(ctx.Request.Url!.AbsolutePath, out var body);
                 ctx.Response.StatusCode = found ? 200 : 404;
                 var bytes = Encoding.UTF8.GetBytes(body ?? "");
+                // "Range: bytes=N-" gets the bytes from N on, as 206
+                if (found && ctx.Request.Headers["Range"] is { } range)
+                {
+                    ctx.Response.StatusCode = 206;
+                    bytes = bytes[int.Parse(range["bytes=".Length..].TrimEnd('-'))..];
+                }
                 await ctx.Response.OutputStream.WriteAsync(bytes);
                 ctx.Response.Close();
             }

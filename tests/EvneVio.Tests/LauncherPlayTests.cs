@@ -198,6 +198,21 @@ public class LauncherPlayTests
         h.Publish("1.0.0", 1, "--alert", "off");
         LauncherHarness.Run(online.Launcher.CheckForUpdatesCommand.ExecuteAsync(null));
         LauncherHarness.WaitFor(() => !online.IsAlertVisible);
+
+        // A tab's fetch that ends after the coming-soon app is picked leaves that app's page.
+        var slow = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        slow.Start();
+        var fetch = slow.AcceptTcpClientAsync();
+        using var pending = new LauncherHarness(new() { ["configUrl"] = $"http://{slow.LocalEndpoint}/config.json" });
+        var window = pending.Get<MainWindowViewModel>();
+        LauncherHarness.WaitFor(() => window.ContentTabs.Count == 2 && fetch.IsCompleted);
+        window.SelectApplicationCommand.Execute(window.Applications.Single(a => a.IsComingSoon));
+        LauncherHarness.WaitFor(() => window.ContentTabs.Count == 0);
+        slow.Stop();
+        fetch.Result.Dispose();
+        var until = DateTime.UtcNow.AddSeconds(2);
+        LauncherHarness.WaitFor(() => DateTime.UtcNow > until);
+        Assert.Contains(L(pending, "Html.CoD.ComingSoonTitle"), window.FeaturesHtml);
     }
 
     [AvaloniaFact]

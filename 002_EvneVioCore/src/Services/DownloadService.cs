@@ -116,11 +116,13 @@ public partial class DownloadService : IDownloadService
             using var response = await _httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct);
 
             // Check if server supports resume
-            if (existingBytes > 0 && response.StatusCode != HttpStatusCode.PartialContent)
+            if (existingBytes > 0 && response.StatusCode != HttpStatusCode.PartialContent &&
+                (response.IsSuccessStatusCode || response.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable))
             {
                 // A plain 200 here carries the whole file from byte 0, and appending it would
-                // duplicate the start. The partial file is removed, and the reset count makes the
-                // write use Create.
+                // duplicate the start; a 416 says the partial file cannot be resumed. The partial
+                // file is removed, and the reset count makes the write use Create. Any other error
+                // status keeps it for the next attempt.
                 _logger.LogWarning("Server does not support range requests, restarting download");
                 existingBytes = 0;
                 if (File.Exists(partialPath))
@@ -184,10 +186,11 @@ public partial class DownloadService : IDownloadService
 
                     // If still locked after a few tries, switch to create mode (start fresh)
                     // This handles cases where the partial file got corrupted/incomplete
-                    if (attempt == 1)
+                    if (attempt == 1 && response.StatusCode != HttpStatusCode.PartialContent)
                     {
                         // After the second failed open the partial file is deleted, and the last
-                        // attempt starts a fresh file with Create.
+                        // attempt starts a fresh file with Create. A 206 body holds only the
+                        // bytes after the partial file, so for it the last attempt appends.
                         await TryDeleteLockedFileAsync(partialPath, ct);
                         existingBytes = 0;
                         fileMode = FileMode.Create;

@@ -3,8 +3,8 @@
  * Apply runs three passes in a fixed sequence. First it swaps the first copy of the base font
  * stack for a culture-specific one. Next, for "ar" only, it adds alignment styles to body, table
  * and td tags. Last it splits the markup into tags and text and wraps every word that holds more
- * than one script in one span per run. The segmenter copies tags, comments and head content
- * unchanged, so the earlier edits to tags pass through it intact.
+ * than one script in one span per run. The segmenter copies tags, comments and head, script and
+ * style content unchanged, so the earlier edits to tags pass through it intact.
  */
 using System.Text;
 using System.Text.RegularExpressions;
@@ -43,7 +43,7 @@ public static class HtmlTypography
     /// <summary>
     /// Wraps mixed-script runs in inline spans. Tags and comments are copied
     /// untouched, whitespace-only text is left alone, and content inside a
-    /// head element is never touched.
+    /// head, script or style element is never touched.
     /// </summary>
     public static string SegmentScripts(string html)
     {
@@ -52,6 +52,7 @@ public static class HtmlTypography
         string[] tokens = TagRegex.Split(html);
         var sb = new StringBuilder(html.Length + 256);
         bool inHead = false;
+        bool inScriptOrStyle = false;
 
         foreach (string token in tokens)
         {
@@ -60,17 +61,22 @@ public static class HtmlTypography
             if (token.StartsWith('<'))
             {
                 // inHead switches on at the opening head tag and off at the closing one, so text
-                // between them, such as a title, is never wrapped in spans.
-                if (token.StartsWith("<head", StringComparison.OrdinalIgnoreCase))
+                // between them, such as a title, is never wrapped in spans. Script and style code
+                // is skipped the same way. A header tag is not a head tag.
+                if (IsTag(token, "<head"))
                     inHead = true;
-                else if (token.StartsWith("</head", StringComparison.OrdinalIgnoreCase))
+                else if (IsTag(token, "</head"))
                     inHead = false;
+                else if (IsTag(token, "<script") || IsTag(token, "<style"))
+                    inScriptOrStyle = true;
+                else if (IsTag(token, "</script") || IsTag(token, "</style"))
+                    inScriptOrStyle = false;
                 sb.Append(token);
                 continue;
             }
 
             // Whitespace-only text between tags needs no spans and is copied as-is.
-            if (inHead || string.IsNullOrWhiteSpace(token))
+            if (inHead || inScriptOrStyle || string.IsNullOrWhiteSpace(token))
             {
                 sb.Append(token);
                 continue;
@@ -81,6 +87,12 @@ public static class HtmlTypography
 
         return sb.ToString();
     }
+
+    /// <summary>
+    /// True when the token starts with the given tag opening followed by a word boundary.
+    /// </summary>
+    private static bool IsTag(string token, string tagStart) =>
+        Regex.IsMatch(token, "^" + tagStart + "\\b", RegexOptions.IgnoreCase);
 
     /// <summary>
     /// Splits one text node at whitespace and writes each word back either unchanged or as one span

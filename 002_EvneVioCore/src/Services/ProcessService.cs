@@ -73,9 +73,9 @@ public class ProcessService : IProcessService
             }
 
             // One existence check covers both the direct file path and the resolved directory
-            // path. A missing executable therefore becomes a failed result instead of an exception
-            // from Process.Start.
-            if (!File.Exists(executablePath))
+            // path; a macOS app bundle is a folder. A missing executable therefore becomes a
+            // failed result instead of an exception from Process.Start.
+            if (!File.Exists(executablePath) && !(RuntimeInformation.IsOSPlatform(OSPlatform.OSX) && Directory.Exists(executablePath)))
             {
                 _logger.LogError("Game executable not found at {Path}", executablePath);
                 return LaunchResult.Failed($"Game executable not found: {executablePath}");
@@ -164,13 +164,17 @@ public class ProcessService : IProcessService
 
             // The field is cleared only if it still holds this id, so a process launched during
             // the wait stays tracked. Disposal comes after ExitCode has been read, because reading
-            // it needs the live object.
+            // it needs the live object. An object attached by id is disposed here as well.
             lock (_processLock)
             {
                 if (_gameProcess?.Id == processId)
                 {
                     _gameProcess.Dispose();
                     _gameProcess = null;
+                }
+                else
+                {
+                    process.Dispose();
                 }
             }
 
@@ -272,8 +276,8 @@ public class ProcessService : IProcessService
 
                 lock (_processLock)
                 {
-                    _gameProcess?.Dispose();
-                    _gameProcess = null;
+                    process.Dispose();
+                    if (_gameProcess == process) _gameProcess = null;
                 }
                 return true;
             }
@@ -287,8 +291,8 @@ public class ProcessService : IProcessService
 
                 lock (_processLock)
                 {
-                    _gameProcess?.Dispose();
-                    _gameProcess = null;
+                    process.Dispose();
+                    if (_gameProcess == process) _gameProcess = null;
                 }
                 return true;
             }

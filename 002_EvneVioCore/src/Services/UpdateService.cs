@@ -195,7 +195,8 @@ public class UpdateService : IUpdateService
         }
 
         // Because the source is linked, both the caller's token and Cancel() stop this run. Each
-        // call replaces the previous source without cancelling it.
+        // call disposes the previous source, without cancelling it, and replaces it.
+        _cts?.Dispose();
         _cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         var token = _cts.Token;
 
@@ -493,6 +494,7 @@ public class UpdateService : IUpdateService
         IProgress<UpdateProgress>? progress = null,
         CancellationToken ct = default)
     {
+        _cts?.Dispose();
         _cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         var token = _cts.Token;
 

@@ -526,6 +526,11 @@ public partial class LauncherViewModel : ViewModelBase
             // Self-update check should never depend on the game being installed.
             await CheckLauncherUpdateAsync(config);
 
+            // A launcher below its minimum supported version stays blocked with the error the
+            // check has shown; the game checks below would set Ready again.
+            if (IsLauncherUpdateRequired)
+                return;
+
             // Get installed game version (optional)
             var (installedVersion, _) = await _manifestService
                 .GetInstalledVersionAsync(config.InstallPath);
@@ -758,7 +763,7 @@ public partial class LauncherViewModel : ViewModelBase
                 return;
             }
 
-            var policy = await TryFetchLauncherUpdatePolicyAsync(updateUrl, CancellationToken.None).ConfigureAwait(false);
+            var policy = await TryFetchLauncherUpdatePolicyAsync(updateUrl, CancellationToken.None).ConfigureAwait(true);
             string? minVersion = policy?.MinSupportedVersion;
             int? minBuild = policy?.MinSupportedBuild;
 
@@ -814,7 +819,7 @@ public partial class LauncherViewModel : ViewModelBase
             }
 
             // No pending update. Check the update source for a release.
-            var updateInfo = await mgr.CheckForUpdatesAsync().ConfigureAwait(false);
+            var updateInfo = await mgr.CheckForUpdatesAsync().ConfigureAwait(true);
 
             if (updateInfo == null)
             {
@@ -848,7 +853,7 @@ public partial class LauncherViewModel : ViewModelBase
                 IsUpdatingLauncher = true;
                 CanUpdateLauncher = false; // Prevent double-trigger while it applies
 
-                await DownloadAndApplyLauncherUpdateAsync(mgr, updateInfo).ConfigureAwait(false);
+                await DownloadAndApplyLauncherUpdateAsync(mgr, updateInfo).ConfigureAwait(true);
             }
         }
         catch (Exception ex)
@@ -858,6 +863,10 @@ public partial class LauncherViewModel : ViewModelBase
             // Ensure the UI never gets stuck in a forced-update state if check fails.
             IsUpdatingLauncher = false;
             CanUpdateLauncher = IsLauncherUpdateAvailable;
+            if (IsLauncherUpdateRequired)
+            {
+                SetError(L("Error.LauncherUpdateRequired"));
+            }
         }
     }
 
@@ -908,7 +917,7 @@ public partial class LauncherViewModel : ViewModelBase
                 return;
             }
 
-            var info = _launcherUpdateInfo ?? await mgr.CheckForUpdatesAsync().ConfigureAwait(false);
+            var info = _launcherUpdateInfo ?? await mgr.CheckForUpdatesAsync().ConfigureAwait(true);
             if (info == null)
             {
                 _logger.LogInformation("No launcher updates available at click time (Velopack).");
@@ -917,7 +926,7 @@ public partial class LauncherViewModel : ViewModelBase
                 return;
             }
 
-            await DownloadAndApplyLauncherUpdateAsync(mgr, info).ConfigureAwait(false);
+            await DownloadAndApplyLauncherUpdateAsync(mgr, info).ConfigureAwait(true);
         }
         catch (Exception ex)
         {

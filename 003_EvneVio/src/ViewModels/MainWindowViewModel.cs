@@ -288,10 +288,18 @@ public partial class MainWindowViewModel : ViewModelBase
 
     private async void SaveSelectedAppAsync(string appId)
     {
-        // Read what config.json holds now, so settings saved since start-up are kept.
-        _cachedConfig = await _configurationService.LoadAsync();
-        _cachedConfig.SelectedAppId = appId;
-        await _configurationService.SaveAsync(_cachedConfig);
+        try
+        {
+            // Read what config.json holds now, so settings saved since start-up are kept.
+            _cachedConfig = await _configurationService.LoadAsync();
+            _cachedConfig.SelectedAppId = appId;
+            await _configurationService.SaveAsync(_cachedConfig);
+        }
+        catch (Exception)
+        {
+            // The choice is only not remembered for the next start (config.json locked or not
+            // writable); the launcher goes on.
+        }
     }
 
     private void OnLanguageChanged(object? sender, EventArgs e)
@@ -525,6 +533,8 @@ public partial class MainWindowViewModel : ViewModelBase
     /// </summary>
     private async void InitializeContentTabs()
     {
+        // Cancelled when an app or language switch starts a newer generation
+        var token = _htmlGenerationCts?.Token ?? CancellationToken.None;
         try
         {
             // Preserve the currently selected tab by its stable Id across a clear+rebuild
@@ -573,7 +583,11 @@ public partial class MainWindowViewModel : ViewModelBase
 
             if (SelectedTab != null)
             {
-                FeaturesHtml = await SelectedTab.GenerateHtmlAsync();
+                var tab = SelectedTab;
+                var html = await tab.GenerateHtmlAsync();
+                // A tab, app or language switch during the fetch has set newer content
+                if (SelectedTab == tab && !token.IsCancellationRequested)
+                    FeaturesHtml = html;
             }
         }
         catch (Exception ex)
@@ -811,10 +825,14 @@ public partial class MainWindowViewModel : ViewModelBase
             t.IsSelected = t == tab;
 
         SelectedTab = tab;
+        var token = _htmlGenerationCts?.Token ?? CancellationToken.None;
 
         try
         {
-            FeaturesHtml = await tab.GenerateHtmlAsync();
+            var html = await tab.GenerateHtmlAsync();
+            // A tab, app or language switch during the fetch has set newer content
+            if (SelectedTab == tab && !token.IsCancellationRequested)
+                FeaturesHtml = html;
         }
         catch (Exception ex)
         {
