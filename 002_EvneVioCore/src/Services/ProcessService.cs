@@ -2,11 +2,11 @@
  * Starts the installed game, keeps track of the one process it started, waits for that process (or
  * any other by id) to exit, closes it gently and then by force, and scans the machine for game
  * processes running from a given install folder. One `_gameProcess` field, guarded by
- * `_processLock`, is shared by every public method. LaunchGameAsync sets it. WaitForExitAsync and
- * CloseGameAsync dispose and clear it. IsGameRunning and GetRunningGameProcessId clear it when
- * querying the process throws. On Windows the executable name comes from the cached manifest, and
- * fixed names are used elsewhere. The directory scan works on its own process lookups and never
- * touches the tracked field.
+ * `_processLock`, is shared by every public method. LaunchGameAsync sets it, disposing a previous
+ * one that has exited. WaitForExitAsync and CloseGameAsync dispose and clear it. IsGameRunning and
+ * GetRunningGameProcessId clear it when querying the process throws. On Windows the executable name
+ * comes from the cached manifest, and fixed names are used elsewhere. The directory scan works on
+ * its own process lookups and never touches the tracked field.
  */
 using System;
 using System.Collections.Generic;
@@ -104,6 +104,13 @@ public class ProcessService : IProcessService
             // process or the new one, never a half-finished launch.
             lock (_processLock)
             {
+                // A previous process that has exited is released before it is replaced. One still
+                // running is left to a wait that may hold it; that wait disposes it when it ends.
+                if (_gameProcess?.HasExited == true)
+                {
+                    _gameProcess.Dispose();
+                }
+
                 _gameProcess = Process.Start(startInfo);
                 // A null return leaves the field null, so nothing is tracked after a failed start.
                 if (_gameProcess == null)
