@@ -16,8 +16,8 @@
  *
  * Arguments: --port PORT (default 5080), --root DIR (default a temp folder), --game DIR (default
  * stubs/game), --version 1.0.0, --build 1, --alert info|warning|danger|off, --hosts off (no hosts
- * entries in either JSON), --launcher-config FILE (writes manifestUrl, configUrl and disableUrlMigration into that
- * launcher config.json, keeping its other keys).
+ * entries in either JSON), --launcher-config FILE (writes manifestUrl, configUrl and
+ * disableUrlMigration into that launcher config.json, keeping its other keys).
  */
 using System.IO.Compression;
 using System.Security.Cryptography;
