@@ -35,7 +35,7 @@ RELEASE_ROOT="${RELEASE_ROOT:-$(mktemp -d "${TMPDIR:-/tmp}/lorvotix-release.XXXX
 export XDG_DATA_HOME="${XDG_DATA_HOME:-$(mktemp -d "${TMPDIR:-/tmp}/lorvotix-data.XXXXXX")}"
 
 dotnet build "$repo/stubs/ReleaseServer" -v q -nologo
-dotnet build "$repo/003_EvneVio" -v q -nologo
+dotnet build "$repo/EvneVio" -v q -nologo
 
 server_log="$RELEASE_ROOT.server.log"
 dotnet "$repo/stubs/ReleaseServer/bin/Debug/net10.0/ReleaseServer.dll" \
@@ -55,4 +55,4 @@ echo "Server pid: $server_pid (log $server_log)"
 echo "Release root: $RELEASE_ROOT"
 echo "Launcher data folder: $XDG_DATA_HOME/LorvoTix"
 
-dotnet run --no-build --project "$repo/003_EvneVio" -- "$@"
+dotnet run --no-build --project "$repo/EvneVio" -- "$@"

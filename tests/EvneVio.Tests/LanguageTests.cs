@@ -82,9 +82,9 @@ public class LanguageTests
         var root = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(root.FullName, "EvneVio.sln"))) root = root.Parent!;
         var sections = english.Keys.Select(k => k.Split('.')[0]).ToHashSet();
-        var sources = new[] { "003_EvneVio/src", "002_EvneVioCore/src" }
+        var sources = new[] { "EvneVio/src", "EvneVio.Core/src" }
             .SelectMany(d => Directory.GetFiles(Path.Combine(root.FullName, d), "*.cs", SearchOption.AllDirectories))
-            .Concat(Directory.GetFiles(Path.Combine(root.FullName, "003_EvneVio/Assets/Content"), "*.html"));
+            .Concat(Directory.GetFiles(Path.Combine(root.FullName, "EvneVio/Assets/Content"), "*.html"));
         var used = sources
             .SelectMany(f => Regex.Matches(File.ReadAllText(f), @"""([A-Z]\w*(?:\.\w+)+)""|\{\{([\w.]+)\}\}"))
             .Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value)
