@@ -38,7 +38,7 @@ public class HostsService : IHostsService
     private const int WriteRetryCount = 5;
 
     /// <summary>
-    /// Base delay in milliseconds for from retry (will be multiplied by attempt number).
+    /// Base delay in milliseconds for a retry (will be multiplied by attempt number).
     /// </summary>
     private const int WriteRetryBaseDelayMs = 150;
 
@@ -459,8 +459,8 @@ public class HostsService : IHostsService
     private static List<string> CleanupEmptyMarkerSection(List<string> lines)
     {
         var result = new List<string>();
-        var markerStart = -1;
-        var markerEnd = -1;
+        var startIndex = -1;
+        var endIndex = -1;
         var hasContentInSection = false;
 
         for (int i = 0; i < lines.Count; i++)
@@ -468,13 +468,13 @@ public class HostsService : IHostsService
             var trimmed = lines[i].Trim();
             if (trimmed == MarkerStart)
             {
-                markerStart = i;
+                startIndex = i;
             }
             else if (trimmed == MarkerEnd)
             {
-                markerEnd = i;
+                endIndex = i;
             }
-            else if (markerStart >= 0 && markerEnd < 0)
+            else if (startIndex >= 0 && endIndex < 0)
             {
                 if (!string.IsNullOrWhiteSpace(trimmed))
                 {
@@ -483,11 +483,11 @@ public class HostsService : IHostsService
             }
         }
 
-        if (markerStart >= 0 && markerEnd >= 0 && !hasContentInSection)
+        if (startIndex >= 0 && endIndex >= 0 && !hasContentInSection)
         {
             for (int i = 0; i < lines.Count; i++)
             {
-                if (i < markerStart || i > markerEnd)
+                if (i < startIndex || i > endIndex)
                 {
                     result.Add(lines[i]);
                 }
