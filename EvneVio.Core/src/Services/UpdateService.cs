@@ -221,7 +221,7 @@ public class UpdateService : IUpdateService
             {
                 var processNames = string.Join(", ", runningProcesses);
                 _logger.LogError("Cannot apply update while game is running: {Processes}", processNames);
-                SetStage(UpdateStage.Failed, $"Game is running");
+                SetStage(UpdateStage.Failed, "Game is running");
                 return UpdateResult.Failed($"Please close LorvoTix before updating (running: {processNames})");
             }
 
@@ -522,7 +522,7 @@ public class UpdateService : IUpdateService
             {
                 var processNames = string.Join(", ", runningProcesses);
                 _logger.LogError("Cannot apply staged update while game is running: {Processes}", processNames);
-                SetStage(UpdateStage.Failed, $"Game is running");
+                SetStage(UpdateStage.Failed, "Game is running");
                 return UpdateResult.Failed($"Please close LorvoTix before updating (running: {processNames})");
             }
 
@@ -751,7 +751,7 @@ public class UpdateService : IUpdateService
         var invalidFiles = new List<string>();
         var missingFiles = new List<string>();
         var total = fileManifest.Files.Count;
-        var checked_ = 0;
+        var checkedCount = 0;
 
         // The trailing separator makes the later prefix test exact: C:\G\stage\ matches files
         // inside the folder but not a sibling such as C:\G\stage2.
@@ -796,14 +796,14 @@ public class UpdateService : IUpdateService
                 }
             }
 
-            checked_++;
+            checkedCount++;
             // The percent is computed only inside the loop, where total is at least 1, so there is
             // no division by zero; for example, 25 of 200 entries gives 12.5.
             ReportProgress(
                 UpdateStage.VerifyingFiles,
-                (double)checked_ / total * 100,
-                $"Verified {checked_}/{total} files",
-                filesVerified: checked_,
+                (double)checkedCount / total * 100,
+                $"Verified {checkedCount}/{total} files",
+                filesVerified: checkedCount,
                 totalFiles: total);
         }
 
@@ -923,7 +923,7 @@ public class UpdateService : IUpdateService
                     destPath, fileCount);
                 throw new InvalidOperationException(
                     $"Install directory still contains {fileCount} files after backup. " +
-                    $"Please manually remove the directory or contact support.");
+                    "Please manually remove the directory or contact support.");
             }
         }
 
@@ -1171,13 +1171,13 @@ public class UpdateService : IUpdateService
             documentsPath
         };
 
-        foreach (var protected_ in protectedPaths)
+        foreach (var protectedPath in protectedPaths)
         {
-            if (!string.IsNullOrEmpty(protected_))
+            if (!string.IsNullOrEmpty(protectedPath))
             {
                 // Only trailing separators on the protected entry are trimmed; the path argument
                 // is compared as given, and MoveDirectoryAsync passes full paths here.
-                var normalizedProtected = protected_.TrimEnd(Path.DirectorySeparatorChar);
+                var normalizedProtected = protectedPath.TrimEnd(Path.DirectorySeparatorChar);
                 if (path.Equals(normalizedProtected, StringComparison.OrdinalIgnoreCase))
                 {
                     throw new InvalidOperationException($"Refusing to operate on protected path: {path}");
