@@ -49,7 +49,7 @@ public class App : Application
         Log.Logger = new LoggerConfiguration()
             .MinimumLevel.Debug()
             .WriteTo.File(
-                path: System.IO.Path.Combine(logsDir, "launcher-.log"),
+                path: Path.Combine(logsDir, "launcher-.log"),
                 rollingInterval: RollingInterval.Day,
                 outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}",
                 fileSizeLimitBytes: 1_073_741_824, // 1GB

@@ -506,7 +506,7 @@ public static class HostsFileManager
         }
 
         // Handle various separator types: space, tab, multiple spaces/tabs
-        var parts = System.Text.RegularExpressions.Regex.Split(trimmed, @"\s+");
+        var parts = Regex.Split(trimmed, @"\s+");
         if (parts.Length >= 2)
         {
             return (parts[0], parts[1]);

@@ -83,8 +83,7 @@ public class DiskSpaceService : IDiskSpaceService
     /// </summary>
     public bool HasSufficientSpace(string path, long requiredBytes)
     {
-        var available = GetAvailableSpace(path);
-        return available >= requiredBytes;
+        return GetAvailableSpace(path) >= requiredBytes;
     }
 
     /// <summary>

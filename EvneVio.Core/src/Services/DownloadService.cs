@@ -74,10 +74,9 @@ public partial class DownloadService : IDownloadService
         {
             try
             {
-                var fileInfo = new FileInfo(partialPath);
                 // This length becomes the resume offset and the starting count for progress and
                 // speed.
-                existingBytes = fileInfo.Length;
+                existingBytes = new FileInfo(partialPath).Length;
                 _logger.LogInformation("Found partial download with {Bytes} bytes", existingBytes);
 
                 // If file appears complete, just verify and finish

@@ -343,7 +343,7 @@ public partial class LauncherViewModel : ViewModelBase
                     result.Decision.TargetVersion);
 
                 // Update UI on the main thread
-                Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+                Dispatcher.UIThread.Post(() =>
                 {
                     _pendingDecision = result.Decision;
                     LatestVersion = result.Decision.TargetVersion ?? "";
@@ -368,7 +368,7 @@ public partial class LauncherViewModel : ViewModelBase
     {
         var tcs = new TaskCompletionSource();
 
-        Avalonia.Threading.Dispatcher.UIThread.Post(async () =>
+        Dispatcher.UIThread.Post(async () =>
         {
             try
             {
@@ -1696,7 +1696,7 @@ public partial class LauncherViewModel : ViewModelBase
             var args = "--elevated";
             if (!string.IsNullOrEmpty(autoInstallPath))
             {
-                args += $" {"--auto-install"} \"{autoInstallPath}\"";
+                args += $" --auto-install \"{autoInstallPath}\"";
             }
 
             var startInfo = new ProcessStartInfo

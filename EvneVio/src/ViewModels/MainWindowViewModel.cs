@@ -174,7 +174,7 @@ public partial class MainWindowViewModel : ViewModelBase
     };
 
     private int _currentBannerIndex;
-    private readonly Avalonia.Threading.DispatcherTimer _bannerCycleTimer;
+    private readonly DispatcherTimer _bannerCycleTimer;
     private const int BannerCycleIntervalSeconds = 10;
 
     // Cancellation for HTML generation to prevent stale updates
@@ -204,7 +204,7 @@ public partial class MainWindowViewModel : ViewModelBase
         BannerImagePathAlt = BannerImages[_currentBannerIndex];
 
         // Initialize banner cycling timer (10 seconds)
-        _bannerCycleTimer = new Avalonia.Threading.DispatcherTimer
+        _bannerCycleTimer = new DispatcherTimer
         {
             Interval = TimeSpan.FromSeconds(BannerCycleIntervalSeconds)
         };
@@ -239,8 +239,7 @@ public partial class MainWindowViewModel : ViewModelBase
 
         // Load configuration and select the saved application
         // Default to RoK only if the saved app is truly unknown/missing
-        var config = await _configurationService.LoadAsync();
-        _cachedConfig = config;
+        _cachedConfig = await _configurationService.LoadAsync();
         var selectedId = _cachedConfig.SelectedAppId ?? "rok";
         SelectedApplication = Applications.FirstOrDefault(a => a.Id == selectedId) ?? Applications.First();
     }
@@ -276,7 +275,7 @@ public partial class MainWindowViewModel : ViewModelBase
         IsBannerFading = true;
 
         // Wait for fade animation to complete before swapping back to main layer
-        var resetTimer = new Avalonia.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(800) };
+        var resetTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(800) };
         resetTimer.Tick += (_, _) =>
         {
             BannerImagePath = BannerImages[_currentBannerIndex];
@@ -321,7 +320,7 @@ public partial class MainWindowViewModel : ViewModelBase
     private void OnCdnConfigUpdated(object? sender, CdnConfig cdnConfig)
     {
         // Marshal to UI thread
-        Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+        Dispatcher.UIThread.Post(() =>
         {
             _cachedAlert = cdnConfig?.Alert;
             ApplyAlertBanner(_cachedAlert);
@@ -411,7 +410,7 @@ public partial class MainWindowViewModel : ViewModelBase
     }
 
     // Cache base64 data URIs for images by filename
-    private readonly System.Collections.Concurrent.ConcurrentDictionary<string, string> _imageDataUriCache = new();
+    private readonly ConcurrentDictionary<string, string> _imageDataUriCache = new();
 
     private static string? PngDataUriFromAvares(string avaresUri)
     {
@@ -553,8 +552,7 @@ public partial class MainWindowViewModel : ViewModelBase
                     var cdnHtml = await _cdnContentService.FetchHtmlAsync("updates", lang);
                     if (cdnHtml != null)
                     {
-                        cdnHtml = ConvertImagesToDataUris(HtmlTypography.Apply(cdnHtml, lang));
-                        return cdnHtml;
+                        return ConvertImagesToDataUris(HtmlTypography.Apply(cdnHtml, lang));
                     }
                     return LoadHtmlFromFile("updates.html");
                 },
@@ -571,8 +569,7 @@ public partial class MainWindowViewModel : ViewModelBase
                     var cdnHtml = await _cdnContentService.FetchHtmlAsync("welcome", lang);
                     if (cdnHtml != null)
                     {
-                        cdnHtml = ConvertImagesToDataUris(HtmlTypography.Apply(cdnHtml, lang));
-                        return cdnHtml;
+                        return ConvertImagesToDataUris(HtmlTypography.Apply(cdnHtml, lang));
                     }
                     return LoadHtmlFromFile("welcome.html");
                 },

@@ -37,7 +37,7 @@ public partial class MainWindow : Window
         TabsList.ItemTemplate = CreateTabButtonTemplate();
 
         // Get localization service and subscribe to language changes
-        _localization = App.Services?.GetService(typeof(ILocalizationService)) as ILocalizationService;
+        _localization = App.Services?.GetService<ILocalizationService>();
         if (_localization != null)
         {
             _localization.LanguageChanged += OnLanguageChanged;
@@ -60,7 +60,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async System.Threading.Tasks.Task<string?> ShowFolderPickerAsync(string suggestedPath)
+    private async Task<string?> ShowFolderPickerAsync(string suggestedPath)
     {
         var topLevel = GetTopLevel(this);
         if (topLevel?.StorageProvider == null)
